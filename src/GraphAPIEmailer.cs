@@ -47,11 +47,14 @@ namespace GraphAPIEmailer
                 string tenantid = ConfigurationManager.AppSettings["TenantId"];
                 string clientid = ConfigurationManager.AppSettings["ClientId"];
                 string clientsecret = ConfigurationManager.AppSettings["ClientSecret"];
+                string? authorityHost = ConfigurationManager.AppSettings["AuthorityHost"];
+                string? graphBaseUrl = ConfigurationManager.AppSettings["GraphBaseUrl"];
 
                 _logMessages.Add("Initialising GraphAPI Client");
-                TokenCredentialOptions options = new TokenCredentialOptions()
+                TokenCredentialOptions options = new ClientSecretCredentialOptions()
                 {
-                    AuthorityHost = AzureAuthorityHosts.AzurePublicCloud
+                    AuthorityHost = authorityHost == null ? AzureAuthorityHosts.AzurePublicCloud : new Uri(authorityHost),
+                    DisableInstanceDiscovery = authorityHost != null
                 };
 
                 ClientSecretCredential clientSecretCredential = new ClientSecretCredential(tenantid, clientid, clientsecret, options);
@@ -61,7 +64,7 @@ namespace GraphAPIEmailer
                 _accessToken = clientSecretCredential.GetToken(new TokenRequestContext(scopes));
                 // Logs the expiry of this first token only.
                 _logMessages.Add(_accessToken.Value.ExpiresOn.ToString());
-                _graphClient = new GraphServiceClient(clientSecretCredential, scopes);
+                _graphClient = new GraphServiceClient(clientSecretCredential, scopes, graphBaseUrl);
                 _logMessages.Add("Completing Class Constructor");
             }
             catch (Exception ex)
