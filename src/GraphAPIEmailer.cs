@@ -32,7 +32,7 @@ namespace GraphAPIEmailer
 
         /// <summary>
         /// Any failure here is caught and recorded, so the type still loads; _graphClient then
-        /// stays null and SendMail skips the send.
+        /// stays null and SendMail returns -1 without sending.
         /// </summary>
         static GraphAPIEmailer()
         {
@@ -86,7 +86,7 @@ namespace GraphAPIEmailer
 
         /// <summary>
         /// Returns 0 on success and -1 on any exception; details go to Exception and LogMessages.
-        /// Also returns 0 without sending when the client failed to build.
+        /// Also returns -1 without sending when the client failed to build.
         /// </summary>
         public static async Task<int> SendMail(string subject,
                                               string contentType,
@@ -97,7 +97,7 @@ namespace GraphAPIEmailer
                                               List<string>? attachmentList = null,
                                               bool? saveToSentItems = true)
         {
-            int retVal = 0;
+            int retVal = _graphClient == null ? -1 : 0;
 
             try
             {
