@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.Loader;
 using System.Text.Json.Nodes;
 using Xunit;
 using Emailer = GraphAPIEmailer.GraphAPIEmailer;
@@ -26,6 +28,13 @@ public sealed class StandIn : IDisposable
     public void Dispose() => _process.Kill(true);
 }
 
+/// <summary>Loads the emailer with a ConfigurationManager of its own, so that it starts again from another config.</summary>
+sealed class FreshContext() : AssemblyLoadContext(true)
+{
+    protected override Assembly? Load(AssemblyName name) => name.Name == "System.Configuration.ConfigurationManager"
+        ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
+}
+
 public class GraphAPIEmailerTests(StandIn standIn) : IClassFixture<StandIn>
 {
     JsonNode[] Mails(string address, string folder)
@@ -40,6 +49,19 @@ public class GraphAPIEmailerTests(StandIn standIn) : IClassFixture<StandIn>
         Assert.Null(standIn.StartException);
         Assert.Equal("Reading config file to get Azure Settings", standIn.StartLog[0]);
         Assert.Equal("Completing Class Constructor", standIn.StartLog[^1]);
+    }
+
+    [Fact]
+    public async Task Start_RecordsRefusalAndSendMailSendsNothing()
+    {
+        string config = Path.Combine(standIn.MailFolder, "wrong.config");
+        File.WriteAllText(config, File.ReadAllText(typeof(StandIn).Assembly.Location + ".config").Replace("stand-in-secret", "wrong-secret"));
+        AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE", config);
+        Type emailer = new FreshContext().LoadFromAssemblyPath(typeof(Emailer).Assembly.Location).GetType(typeof(Emailer).FullName!)!;
+        Assert.Equal(-1, await (Task<int>)emailer.GetMethod("SendMail")!.Invoke(null, ["Lost", "text", "Hi", "lost@example.com", new List<string> { "to6@example.com" }, null, null, true])!);
+        Assert.IsType<Azure.Identity.AuthenticationFailedException>(emailer.GetProperty("Exception")!.GetValue(null));
+        Assert.Contains("Erroring Class Constructor", (List<string>)emailer.GetProperty("LogMessages")!.GetValue(null)!);
+        Assert.Empty(Mails("to6@example.com", "Inbox"));
     }
 
     [Fact]
